@@ -7,6 +7,7 @@
  * update to the Settings page.
  */
 using Milevan.Properties;
+using Milevan.Settings;
 using Milevan.Tools;
 using Milevan.ViewModels.Pages;
 using Milevan.Views.Pages;

@@ -30,6 +30,13 @@ namespace Milevan.ViewModels.Pages
             }
         }
 
+        private WiFiDirectViewModel()
+        {
+            _sSID = WiFiDirectManager.SSID;
+            _pASS = WiFiDirectManager.PASS;
+            _clicked = WiFiDirectManager.Status != WiFiSatusType.Stopped;
+        }
+
         [ObservableProperty]
         private bool _clicked;
         [ObservableProperty]

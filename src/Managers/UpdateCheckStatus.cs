@@ -1,0 +1,11 @@
+namespace Milevan.Managers
+{
+    internal enum UpdateCheckStatus
+    {
+        Failed,
+        UpToDate,
+        UpdateAvailable,
+        Deferred,
+        Unsupported
+    }
+}
