@@ -40,6 +40,10 @@ public class NavigationView : DockPanel
 
     public NavigationView()
     {
+        // A Frame keeps its page from inheriting the window's text colour, so the page takes it
+        // from the frame.
+        frame.Navigated += (_, e) =>
+            (e.Content as Page)?.SetBinding(Page.ForegroundProperty, new System.Windows.Data.Binding(nameof(Frame.Foreground)) { Source = frame });
         SetDock(menu, Dock.Left);
         SetDock(header, Dock.Top);
         var body = new Grid();
