@@ -90,7 +90,8 @@ public partial class App : Application
             if (e.Args.Length == 0)
                 Views.Windows.MainWindow.ShowMilevan();
 
-            _ = Task.Run(() =>
+            // Awaited so a failure reaches the crash handlers at once.
+            await Task.Run(() =>
             {
                 Initialize(e);
             });
@@ -103,6 +104,8 @@ public partial class App : Application
     /// </summary>
     void Initialize(StartupEventArgs e)
     {
+        // Set first, so an exit before the end of startup still cleans up.
+        _initialized = true;
         PipeTool.StartServer();
 
         MilevanSetting.Initialize();
@@ -146,7 +149,6 @@ public partial class App : Application
         #endregion
 
         DisplayAudit.LogDevices("startup");
-        _initialized = true;
     }
 
     /// <summary>
@@ -217,7 +219,7 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         ConsoleLogHelper.WriteLine($"app exit: pid={Environment.ProcessId}, code={e.ApplicationExitCode}, wifi={WiFiDirectManager.Status}");
-        // Only clean up what startup actually initialized. This method also
+        // Only clean up once startup began initializing. This method also
         // runs for a second instance or a diagnosis run, which never
         // initialized the managers.
         if (_initialized)

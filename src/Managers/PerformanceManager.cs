@@ -71,11 +71,11 @@ namespace Milevan.Managers
             {
                 if (value != pm)
                 {
-                    _needChangeTdp = true;
                     _pm = value;
                     Properties.Settings.Default.powerMode = (int)value;
                     Properties.Settings.Default.Save();
                     CheckSetting();
+                    _needChangeTdp = true;
                     PerformanceViewModel.Instance.pm = value;
                 }
             }
@@ -142,7 +142,8 @@ namespace Milevan.Managers
                 Thread.Sleep(30000);
                 lock (lockObject)
                 {
-                    CreateHardwareComputer();
+                    if (IsRuning)
+                        CreateHardwareComputer();
                 }
             }
         }
@@ -293,9 +294,9 @@ namespace Milevan.Managers
 
             // Picks the band: _FanState ends as the last index whose threshold is below the
             // temperature, so thresholds are expected in ascending order. If the first threshold
-            // is already at or above the temperature, the loop breaks at once and _FanState keeps
-            // its previous value. The curve expects Temperatures to have no more entries than
-            // _FanSpeeds.
+            // is already at or above the temperature, the loop breaks at once and _FanState stays
+            // 0. The curve expects Temperatures to have no more entries than _FanSpeeds.
+            _FanState = 0;
             for (int i = 0; i < MilevanSetting.Temperatures.Length; i++)
             {
                 if (MilevanSetting.Temperatures[i] >= viewModel.Temperature)
@@ -516,9 +517,9 @@ namespace Milevan.Managers
                                         sensor.Value != null && sensor.Name == "Package")
                                     {
                                         viewModel.CpuPower = (float)Math.Round((double)sensor.Value, 1);
-                                        // Package power more than 2 W above the plugged-in limit
-                                        // flags a reapply, whichever power source is in use.
-                                        if (viewModel.CpuPower > _TdpPower + 2)
+                                        // Package power more than 2 W above the limit of the
+                                        // power source in use flags a reapply.
+                                        if (viewModel.CpuPower > (_isPowerConnected ? _TdpPower : _TdpNoPower) + 2)
                                         {
                                             _needChangeTdp = true;
                                         }
@@ -572,15 +573,18 @@ namespace Milevan.Managers
 
         /// <summary>
         /// Waits half a second for the loops to notice the cleared flag, then closes the sensor
-        /// Computer; loops that are still sleeping finish later.
+        /// Computer under the lock; loops that are still sleeping finish later.
         /// </summary>
         static public void Free()
         {
             IsRuning = false;
             Thread.Sleep(500);
-            if (computer is not null)
+            lock (lockObject)
             {
-                computer.Close();
+                if (computer is not null)
+                {
+                    computer.Close();
+                }
             }
         }
 

@@ -63,7 +63,7 @@ namespace Milevan.Managers
         /// </summary>
         static bool isrunning = false;
         /// <summary>
-        /// Set from any thread by LanguageChanged and reset by the tray loop after it relabels the
+        /// Set from any thread by LanguageChanged and reset by the tray loop before it relabels the
         /// tooltip and menu.
         /// </summary>
         static bool languageChanged = false;
@@ -115,12 +115,12 @@ namespace Milevan.Managers
                 {
                     if (languageChanged)
                     {
+                        languageChanged = false;
                         ChangeTraytooltip(LanguageManager.Find("Title"));
                         ChangeTrayMenuText("NotifyIconOpen", LanguageManager.Find("NotifyIconOpen"));
                         ChangeTrayMenuText("NotifyIconCheckUpdates", LanguageManager.Find("NotifyIconCheckUpdates"));
                         ChangeTrayMenuText("NotifyIconExit", LanguageManager.Find("NotifyIconExit"));
                         UpdateTray();
-                        languageChanged = false;
                     }
 
                     // The previous result is passed back as the blocking argument. After a zero

@@ -279,14 +279,14 @@ namespace Milevan.Models
                 }
                 else
                 {
-                    int i = _specialKeys.Count;
+                    int i = _specialKeysSaved.Count;
                     if (i > 0)
                     {
                         for (int k = 0; k < i; k++)
                         {
                             // Modifiers are pressed in list order before the normal key, so the
                             // target sees, for example, Ctrl held down before A.
-                            KeyBoardHelper.PressKey((byte)KeyInterop.VirtualKeyFromKey(_specialKeys[k]));
+                            KeyBoardHelper.PressKey((byte)KeyInterop.VirtualKeyFromKey(_specialKeysSaved[k]));
                         }
                     }
                     if (_normalKeySaved != Key.None)
@@ -305,9 +305,9 @@ namespace Milevan.Models
         {
             try
             {
-                if (_mouseButton != 0)
+                if (_mouseButtonSaved != 0)
                 {
-                    KeyBoardHelper.MouseUp(_mouseButton == MOUSE_LEFT_BUTTON);
+                    KeyBoardHelper.MouseUp(_mouseButtonSaved == MOUSE_LEFT_BUTTON);
                 }
                 else
                 {
@@ -318,12 +318,12 @@ namespace Milevan.Models
                         KeyBoardHelper.ReleaseKey((byte)KeyInterop.VirtualKeyFromKey(_normalKeySaved));
                     }
 
-                    int i = _specialKeys.Count;
+                    int i = _specialKeysSaved.Count;
                     if (i > 0)
                     {
                         for (int k = i - 1; k >= 0; k--)
                         {
-                            KeyBoardHelper.ReleaseKey((byte)KeyInterop.VirtualKeyFromKey(_specialKeys[k]));
+                            KeyBoardHelper.ReleaseKey((byte)KeyInterop.VirtualKeyFromKey(_specialKeysSaved[k]));
                         }
                     }
                 }

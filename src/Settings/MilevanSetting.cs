@@ -87,18 +87,24 @@ internal class MilevanSetting
             };
             computer.Open();
 
-            // If more than one motherboard entry appears, the last one's names win.
-            foreach (IHardware hardwareItem in computer.Hardware)
+            try
             {
-                if (hardwareItem is LibreHardwareMonitor.Hardware.Motherboard.Motherboard motherboard)
+                // If more than one motherboard entry appears, the last one's names win.
+                foreach (IHardware hardwareItem in computer.Hardware)
                 {
-                    ManufacturerName = motherboard.SMBios.Board.ManufacturerName;
-                    ConsoleLogHelper.WriteLine("ManufacturerName: " + ManufacturerName);
-                    ProductName = motherboard.SMBios.Board.ProductName;
-                    ConsoleLogHelper.WriteLine("ProductName: " + ProductName);
+                    if (hardwareItem is LibreHardwareMonitor.Hardware.Motherboard.Motherboard motherboard)
+                    {
+                        ManufacturerName = motherboard.SMBios.Board.ManufacturerName;
+                        ConsoleLogHelper.WriteLine("ManufacturerName: " + ManufacturerName);
+                        ProductName = motherboard.SMBios.Board.ProductName;
+                        ConsoleLogHelper.WriteLine("ProductName: " + ProductName);
+                    }
                 }
             }
-            computer.Close();
+            finally
+            {
+                computer.Close();
+            }
             // Both names must match exactly. Otherwise Device keeps its current value, which is
             // Other on first run.
             if (ManufacturerName == "SU" && ProductName == "ARB33P")

@@ -58,8 +58,9 @@ namespace Milevan.Tools
                         .CreateLogger();
 
             // Native log messages are routed through WriteLine, so they reach the console and the
-            // file just like managed messages.
-            SetLogFunc(WriteLine);
+            // file just like managed messages. The delegate is kept in a static field so it is
+            // not collected while the native library still calls it.
+            SetLogFunc(logCallback);
 
             loginited = true;
         }
@@ -119,7 +120,7 @@ namespace Milevan.Tools
 
                 if (loginited)
                 {
-                    Log.Information(msg ?? "");
+                    Log.Error(msg ?? "");
                 }
             }catch { }
         }
@@ -129,6 +130,7 @@ namespace Milevan.Tools
         /// parameter.
         /// </summary>
         public delegate void ConsoleLog_CallbackDelegate(string msg);
+        static readonly ConsoleLog_CallbackDelegate logCallback = WriteLine;
         public static bool isOpen = false;
         static bool loginited = false;
     }

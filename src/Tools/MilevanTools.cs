@@ -30,7 +30,7 @@ internal class MilevanTools
         Task.Run(() =>
         {
             // 使用 CMD 运行批处理脚本并捕获输出
-            string scriptPath = "tool\\cmdcheck.bat";
+            string scriptPath = BaseDirectory + "tool\\cmdcheck.bat";
             using (Process process = Process.Start(new ProcessStartInfo
             {
                 FileName = "cmd.exe",
@@ -87,13 +87,14 @@ internal class MilevanTools
         {
             // Backslashes are doubled and quotes escaped so the ID fits inside the WQL string
             // literal. For example, ROOT\DISPLAY\0000 is written as ROOT\\DISPLAY\\0000.
-            var searcher = new ManagementObjectSearcher(
+            using var searcher = new ManagementObjectSearcher(
                 "SELECT Status FROM Win32_PnPEntity WHERE (PNPDeviceID = '" +
                 hardwareId.Replace("\\", "\\\\").Replace("'", "\\'") + "')");
 
             // Returns the first matching device's non-null Status. An empty string means no match
             // or a query error, which HardwareSwitch treats as "not found".
-            foreach (ManagementObject obj in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject obj in results)
             {
                 if (obj["Status"] != null)
                 {

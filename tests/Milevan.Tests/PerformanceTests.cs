@@ -15,22 +15,32 @@ namespace Milevan.Tests;
 public sealed class PerformanceFixture : IDisposable
 {
     public static readonly string RyzenadjLog = Path.Combine(AppContext.BaseDirectory, "tool", "amd", "ryzenadj.log");
+    static readonly string SensorFile = Path.Combine(AppContext.BaseDirectory, "sensors.txt");
+    static readonly string[] Sensors =
+    {
+        "Cpu,Power,Package,10.46",
+        "Cpu,Load,CPU Total,37.3",
+        "Cpu,Temperature,Core,40",
+        "Cpu,Temperature,Tctl,65",
+        "GpuAmd,Load,GPU Core,99",
+        "GpuAmd,Load,D3D 3D,12.3",
+        "Battery,Current,Discharge Current,0",
+    };
+
+    /// <summary>Writes the sensors, with each given line replacing the one of the same name.</summary>
+    public static void WriteSensors(params string[] changes)
+    {
+        var temporary = SensorFile + ".tmp";
+        File.WriteAllLines(temporary, Sensors.Select(line =>
+            changes.FirstOrDefault(change => change.Split(',')[2] == line.Split(',')[2]) ?? line));
+        File.Move(temporary, SensorFile, true);
+    }
 
     public PerformanceFixture()
     {
         AppSettings.Default.Reset();
-        var sensors = Path.Combine(AppContext.BaseDirectory, "sensors.txt");
-        File.WriteAllLines(sensors, new[]
-        {
-            "Cpu,Power,Package,10.46",
-            "Cpu,Load,CPU Total,37.3",
-            "Cpu,Temperature,Core,40",
-            "Cpu,Temperature,Tctl,65",
-            "GpuAmd,Load,GPU Core,99",
-            "GpuAmd,Load,D3D 3D,12.3",
-            "Battery,Current,Discharge Current,0",
-        });
-        Environment.SetEnvironmentVariable("LHM_SENSOR_FILE", sensors);
+        WriteSensors();
+        Environment.SetEnvironmentVariable("LHM_SENSOR_FILE", SensorFile);
         File.Delete(RyzenadjLog);
         PerformanceManager.Initialize();
     }
@@ -83,6 +93,18 @@ public class PerformanceTests : IClassFixture<PerformanceFixture>
         // 65 degrees lies halfway between the 60 and 70 degree bands (50 % and 80 %): 65 % duty.
         WaitFor(() => OlsControll.ReadFanSpeedMilevan() == Rpm(65 * 184 / 100));
         WaitFor(() => viewModel.FanSpeed == Rpm(65 * 184 / 100), 5);
+
+        // At or below the first threshold (0 degrees) the lowest band's 30 % applies, also after
+        // a higher band.
+        try
+        {
+            PerformanceFixture.WriteSensors("Cpu,Temperature,Tctl,0");
+            WaitFor(() => OlsControll.ReadFanSpeedMilevan() == Rpm(30 * 184 / 100));
+        }
+        finally
+        {
+            PerformanceFixture.WriteSensors();
+        }
     }
 
     [Fact]

@@ -35,7 +35,7 @@ namespace Milevan.ViewModels.Pages
         }
 
         [ObservableProperty]
-        private bool _clicked;
+        private bool _clicked = MilevanSetting.IsOpenVirtualScreenWhenStart;
         [ObservableProperty]
         private string _virtualDisplaHardwareId = MilevanSetting.VirtualDisplaHardwareId;
         [ObservableProperty]

@@ -42,6 +42,9 @@ public partial class LoadControl : UserControl
         this._timer.Interval = TimeSpan.FromMilliseconds(1000.0 / 30);
         this._timer.Tick    += this.Timer_Tick;
         this._timer.Start();
+        // Ticks only while on screen, so a page that is left does not keep the control alive.
+        this.Loaded   += (s, e) => this._timer.Start();
+        this.Unloaded += (s, e) => this._timer.Stop();
     }
 
     /// <summary>

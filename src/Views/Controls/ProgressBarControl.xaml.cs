@@ -117,15 +117,18 @@ public partial class ProgressBarControl : UserControl
         this._timer.Interval = TimeSpan.FromMilliseconds(1000.0 / 30);
         this._timer.Tick    += this.Timer_Tick;
         this._timer.Start();
+        // Ticks only while on screen, so a page that is left does not keep the control alive.
+        this.Loaded   += (s, e) => this._timer.Start();
+        this.Unloaded += (s, e) => this._timer.Stop();
     }
 
     private void Timer_Tick(object sender, EventArgs e)
     {
         // Gap between the target bar position and the bar's current Value. Example with defaults:
-        // Value 40 and the bar at 20 give 0 + 40 / 100 * 100 - 20 = 20. MaxValue equal to MinValue
+        // Value 40 and the bar at 20 give 40 / 100 * 100 - 20 = 20. MaxValue equal to MinValue
         // divides by zero. The label, written at the end of each tick, shows the target Value
         // rounded to one decimal, not the eased bar.
-        var uiVal = this.MinValue + (Value - this.MinValue) / (this.MaxValue - this.MinValue) * 100.0 - this.Progress.Value;
+        var uiVal = (Value - this.MinValue) / (this.MaxValue - this.MinValue) * 100.0 - this.Progress.Value;
 
         var tmp = uiVal;
 
