@@ -580,7 +580,6 @@ internal static class UpdateManager
                 return false;
         }
 
-        count = numbers.Length;
         version = count switch
         {
             2 => new Version(numbers[0], numbers[1]),

@@ -188,7 +188,7 @@ namespace Milevan.Models
         public string ToSaveString()
         {
             // Writes the saved values only, so edits not yet saved are not persisted.
-            return $"{SpecialKeysSavedToString()}|{KeySavedToString()}|{_mouseButtonSaved.ToString()}";
+            return $"{SpecialKeysSavedToString()}|{KeySavedToString()}|{_mouseButtonSaved}";
         }
 
         public string SpecialKeysSavedToString()
@@ -225,17 +225,17 @@ namespace Milevan.Models
             }
             else
             {
-                string i = "";
+                string label = "";
 
                 for (int k = 0; k < _specialKeys.Count; k++)
                 {
-                    if (i != "")
+                    if (label != "")
                     {
-                        i = i + " + " + _specialKeys[k].ToString();
+                        label = label + " + " + _specialKeys[k].ToString();
                     }
                     else
                     {
-                        i += _specialKeys[k].ToString();
+                        label += _specialKeys[k].ToString();
                     }
                 }
 
@@ -254,17 +254,17 @@ namespace Milevan.Models
                         s = _normalKey.ToString();
                     }
 
-                    if (i != "")
+                    if (label != "")
                     {
-                        i = i + " + " + s;
+                        label = label + " + " + s;
                     }
                     else
                     {
-                        i += s;
+                        label += s;
                     }
                 }
 
-                return i;
+                return label;
             }
         }
 

@@ -44,7 +44,6 @@ internal class MilevanTools
                 string output = process.StandardOutput.ReadToEnd();
                 string errors = process.StandardError.ReadToEnd();
                 process.WaitForExit();
-                int exitCode = process.ExitCode;
                 // Output ending in "...\r\n0\r\n" splits into [..., "0", ""], so the
                 // second-to-last entry is the script's last printed line. That line must be an
                 // integer or int.Parse throws.

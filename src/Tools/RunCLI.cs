@@ -85,7 +85,6 @@ namespace Milevan.Tools
             }
             string arguments = "/disable_enable \"" + deviceID + "\"";
             string path = "DevManView.exe";
-            string saveFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
             string processName = MilevanTools.BaseDirectory + path;
             ConsoleLogHelper.WriteLine(RunCommand(arguments, readOutput: true, processName));
         }
@@ -102,7 +101,6 @@ namespace Milevan.Tools
             }
             string arguments = "/disable \"" + deviceID + "\"";
             string path = "DevManView.exe";
-            string saveFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
             string processName = MilevanTools.BaseDirectory + path;
             string result = RunCommand(arguments, readOutput: true, processName);
             ConsoleLogHelper.WriteLine(arguments);
@@ -117,7 +115,6 @@ namespace Milevan.Tools
             }
             string arguments = "/enable \"" + deviceID + "\"";
             string path = "DevManView.exe";
-            string saveFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
             string processName = MilevanTools.BaseDirectory + path;
             string result = RunCommand(arguments, readOutput: true, processName);
             ConsoleLogHelper.WriteLine(arguments);

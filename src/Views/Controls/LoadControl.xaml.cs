@@ -61,7 +61,7 @@ public partial class LoadControl : UserControl
         // and the label reads "42%".
         var uiValue   = this.Progress.Progress / this.maxProgress * 100.0;
         var tmpValue  = Value - uiValue;
-        var finalsVal = tmpValue;
+        double finalsVal;
 
         if (Math.Abs(tmpValue) < 1.0)
         {

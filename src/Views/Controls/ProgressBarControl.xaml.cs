@@ -130,17 +130,15 @@ public partial class ProgressBarControl : UserControl
         // rounded to one decimal, not the eased bar.
         var uiVal = (Value - this.MinValue) / (this.MaxValue - this.MinValue) * 100.0 - this.Progress.Value;
 
-        var tmp = uiVal;
-
-        if (Math.Abs(tmp) < 0.0)
+        if (Math.Abs(uiVal) < 0.0)
         {
-            this.Progress.Value = this.Progress.Value + tmp;
+            this.Progress.Value = this.Progress.Value + uiVal;
         }
         else
         {
             // Moves a tenth of the gap: in the example the bar goes from 20 to 22, then to 23.8,
             // closing in on 40 ever more slowly.
-            this.Progress.Value = this.Progress.Value + tmp / 10.0;
+            this.Progress.Value = this.Progress.Value + uiVal / 10.0;
         }
 
         // 라벨 텍스트 업데이트

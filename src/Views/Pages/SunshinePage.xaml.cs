@@ -321,8 +321,6 @@ public partial class SunshinePage : Page
     {
         // The sender must be a Wpf.Ui TextBox or the cast throws; each change copies the whole
         // text into the view model's VirtualDisplaHardwareId.
-        var tmp = (TextBox)sender;
-
-        this.viewModel.VirtualDisplaHardwareId = tmp.Text;
+        this.viewModel.VirtualDisplaHardwareId = ((TextBox)sender).Text;
     }
 }

@@ -33,17 +33,13 @@ public partial class WiFiDirectPage : Page
         object                      sender,
         System.Windows.Controls.TextChangedEventArgs e)
     {
-        var tmp = (TextBox)sender;
-
-        this.viewModel.SSID = tmp.Text;
+        this.viewModel.SSID = ((TextBox)sender).Text;
     }
 
     private void onPasswordChanged(
         object                 sender,
         System.Windows.RoutedEventArgs e)
     {
-        var tmp = (PasswordBox)sender;
-
-        this.viewModel.PASS = tmp.Password;
+        this.viewModel.PASS = ((PasswordBox)sender).Password;
     }
 }
